@@ -32,9 +32,8 @@ namespace Config
 
             ProcessStartInfo processStartInfo = new ProcessStartInfo(commandPath);
             processStartInfo.WorkingDirectory = System.IO.Path.GetDirectoryName(commandPath);
-            // Arguments are joined with single spaces and no quoting, so an argument containing a
-            // space arrives as several.
-            processStartInfo.Arguments = string.Join(" ", arguments);
+            // Each argument is quoted, so one containing a space arrives as one.
+            processStartInfo.Arguments = string.Join(" ", Array.ConvertAll(arguments, argument => "\"" + argument.Replace("\"", "\\\"") + "\""));
             processStartInfo.UseShellExecute = false;
             Process process;
 

@@ -94,8 +94,8 @@ namespace Config
 
         private static string SingleLine(string text)
         {
-            // Only CRLF pairs are folded, so a lone LF still breaks a line.
-            return text.Replace("\r\n", "\\n");
+            // Folds CRLF pairs first, then any lone LF or CR.
+            return text.Replace("\r\n", "\\n").Replace("\n", "\\n").Replace("\r", "\\n");
         }
 
         private static string GetFileName()
@@ -113,9 +113,7 @@ namespace Config
                 try
                 {
                     FileInfo file = new FileInfo(fileName);
-                    // Days is whole days, so a file is deleted only after at least six full days
-                    // without writing.
-                    if ((new TimeSpan(now.Ticks - file.LastWriteTime.Ticks)).Days > MAX_FILE_AGE)
+                    if ((new TimeSpan(now.Ticks - file.LastWriteTime.Ticks)).TotalDays > MAX_FILE_AGE)
                     {
                         file.Delete();
                         Log.Debug("Deleted old log file " + fileName);
