@@ -1,6 +1,6 @@
 #!/bin/bash
-# Builds the programs, bundles each into a native exe with mkbundle and lays out install/
-# as a user gets it: Launch.exe, Launch.config.xml and the starter stand-in in util/1.0.
+# Builds the programs, bundles each into a native exe with mkbundle and lays out install/ as a
+# user gets it: Launch.exe, Launch.Update.exe, Launch.config.xml and the starter stand-in in util/1.0.
 set -e
 cd "$(dirname "$0")"
 
@@ -14,5 +14,6 @@ bundle() # <project folder> <assembly name>
 
 mkdir -p install/util/1.0
 bundle 001_Config/src/Launch Launch
+bundle 002_Config/src/Updater Launch.Update
 cp 001_Config/src/Launch/Launch.config.xml install/
 cp stubs/starter.exe install/util/1.0/
