@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -42,10 +43,10 @@ namespace Tests
             start.Environment["MONO_IOMAP"] = "all";
             using (Process process = Process.Start(start))
             {
-                string output = process.StandardOutput.ReadToEnd();
+                Task<string> output = process.StandardOutput.ReadToEndAsync();
                 Assert.True(process.WaitForExit(60000), program + " did not end");
                 Assert.Equal(0, process.ExitCode);
-                return output;
+                return output.Result;
             }
         }
 
