@@ -37,6 +37,7 @@ namespace Tests
             Assert.Equal("old:1.0\r\nmerge:True", File.ReadAllText(install.PathOf("util/1.1/updated___")));
             Assert.Equal("tool", File.ReadAllText(install.PathOf("tools/2.0/tool.txt")));
             Assert.Equal("1.1", ConfigApp(install, "util").GetAttribute("version"));
+            Assert.Equal(install.PathOf("util") + "\\1.1", ConfigApp(install, "util").GetAttribute("path"));
             Assert.Equal("2.0", ConfigApp(install, "tools").GetAttribute("version"));
             Assert.True(File.Exists(install.ConfigPath + ".backup"));
 

@@ -128,8 +128,7 @@ namespace Config
                 }
 
                 xmlApp.SetAttribute("name", app.Name);
-                // Backslashes are doubled before writing.
-                xmlApp.SetAttribute("path", app.Path.Replace("\\", "\\\\"));
+                xmlApp.SetAttribute("path", app.Path);
                 xmlApp.SetAttribute("version", app.Version.ToString());
             }
 

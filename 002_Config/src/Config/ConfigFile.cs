@@ -91,7 +91,7 @@ namespace Config
 				}
 
 				node.SetAttribute("name", app.Name);
-				node.SetAttribute("path", app.Path.Replace(@"\", @"\\") );
+				node.SetAttribute("path", app.Path);
 				node.SetAttribute("version", app.Version.ToString());
 			}
 
