@@ -60,8 +60,8 @@ namespace Config
 				Apps.Add(name, new App(name, new Version(version), appPath));
 			}
 
-			_UpdateCheckUrl = selectAtttribute(xml, "updateCheckUrl", "url");
-			_TorroLixShellUrl = selectAtttribute(xml, "shellUrl", "url");
+			_UpdateCheckUrl = selectAtttribute(xml, "updateCheckUrl", "url") ?? _UpdateCheckUrl;
+			_TorroLixShellUrl = selectAtttribute(xml, "shellUrl", "url") ?? _TorroLixShellUrl;
 		}
 
 		private static string selectAtttribute(XmlDocument xml, string nodeName, string attributeName)
