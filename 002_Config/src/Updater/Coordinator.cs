@@ -93,8 +93,8 @@ namespace Updater
 
 			}
 
-			if (args.State == AppUpdater.STATE.SUCCESS) SuccessCount++;
-			if (args.State == AppUpdater.STATE.FAIL) FailedCount++;
+			if (args.State == AppUpdater.STATE.SUCCESS) Interlocked.Increment(ref SuccessCount);
+			if (args.State == AppUpdater.STATE.FAIL) Interlocked.Increment(ref FailedCount);
 
 
 			bool completed = (SuccessCount + FailedCount == this.Updaters.Length);
