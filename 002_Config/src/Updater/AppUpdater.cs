@@ -131,8 +131,10 @@ namespace Updater
 				}
 				//else failure 
 			}
-			catch(Exception)
-			{}
+			catch(Exception ex)
+			{
+				Log.Error("Update failed: " + this.ToString(), ex);
+			}
 
 			ChangeState(STATE.FAIL);
 			return;
