@@ -86,11 +86,11 @@ namespace Config
             }
 
             // look for further URLs to read
-            _UpdateCheckUrl = selectAtttribute(configFile, "updateCheckUrl", "url") ?? _UpdateCheckUrl;
-            _TorroLixShellUrl = selectAtttribute(configFile, "shellUrl", "url") ?? _TorroLixShellUrl;
+            _UpdateCheckUrl = selectAttribute(configFile, "updateCheckUrl", "url") ?? _UpdateCheckUrl;
+            _TorroLixShellUrl = selectAttribute(configFile, "shellUrl", "url") ?? _TorroLixShellUrl;
         }
 
-        private static string selectAtttribute(XmlDocument xml, string nodeName, string attributeName)
+        private static string selectAttribute(XmlDocument xml, string nodeName, string attributeName)
         {
             // Returns the first match anywhere in the document.
             XmlNode selected = xml.SelectSingleNode("//"+nodeName+"/@"+attributeName);

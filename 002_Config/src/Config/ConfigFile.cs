@@ -60,11 +60,11 @@ namespace Config
 				Apps.Add(name, new App(name, new Version(version), appPath));
 			}
 
-			_UpdateCheckUrl = selectAtttribute(xml, "updateCheckUrl", "url") ?? _UpdateCheckUrl;
-			_TorroLixShellUrl = selectAtttribute(xml, "shellUrl", "url") ?? _TorroLixShellUrl;
+			_UpdateCheckUrl = selectAttribute(xml, "updateCheckUrl", "url") ?? _UpdateCheckUrl;
+			_TorroLixShellUrl = selectAttribute(xml, "shellUrl", "url") ?? _TorroLixShellUrl;
 		}
 
-		private static string selectAtttribute(XmlDocument xml, string nodeName, string attributeName)
+		private static string selectAttribute(XmlDocument xml, string nodeName, string attributeName)
 		{
 			XmlNode node = xml.SelectSingleNode("//" + nodeName + "/@" + attributeName);
 			return node != null ? node.Value : null; // returns null        

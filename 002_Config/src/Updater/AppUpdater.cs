@@ -234,8 +234,8 @@ namespace Updater
 				}
 			}
 
-			string[] subDirectoryPathss = Directory.GetDirectories(sourcePath);
-			foreach (string subDirectoryPath in subDirectoryPathss)
+			string[] subDirectoryPaths = Directory.GetDirectories(sourcePath);
+			foreach (string subDirectoryPath in subDirectoryPaths)
 			{
 				string subDirectoryName = Path.GetFileName(subDirectoryPath);
 				string destinationSubDirectory = Path.Combine(targetPath, subDirectoryName);
