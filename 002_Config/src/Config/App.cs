@@ -41,7 +41,6 @@ namespace Config
 			}
 			catch (Exception ex)
 			{
-				sInfo.ToString();
 				Log.Error(String.Format("Failed to start {0} {1}", command, string.Join(" ", arguments)), ex);
 				throw ex;
 			}
