@@ -260,8 +260,7 @@ namespace Updater
 		private void PrepareUpdateMarker()
 		{
 			string NL = "\r\n";
-			string content;
-			content = string.Join(NL, new String[] { "old:" + UpdateEntry.CurrentAppEntry.Version,
+			string content = string.Join(NL, new String[] { "old:" + UpdateEntry.CurrentAppEntry.Version,
 				"merge:" + UpdateEntry.RequiresMerge});
 
 			File.WriteAllText(UpdateMarkerFilePath, content);
