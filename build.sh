@@ -13,7 +13,7 @@ bundle() # <project folder> <assembly name>
 }
 
 mkdir -p install/util/1.0
-bundle 001_Config/src/Launch Launch
-bundle 002_Config/src/Updater Launch.Update
-cp 001_Config/src/Launch/Launch.config.xml install/
+bundle src/Launch Launch
+bundle src/Updater Launch.Update
+cp src/Launch/Launch.config.xml install/
 cp stubs/starter.exe install/util/1.0/

@@ -18,7 +18,7 @@ namespace Tests
 
         public Install(int port = 8080)
         {
-            string config = File.ReadAllText(Path.Combine(Repo, "001_Config", "src", "Launch", "Launch.config.xml"));
+            string config = File.ReadAllText(Path.Combine(Repo, "src", "Launch", "Launch.config.xml"));
             File.WriteAllText(ConfigPath, config.Replace(":8080/", ":" + port + "/"));
             Directory.CreateDirectory(PathOf("util/1.0"));
             File.Copy(Path.Combine(Repo, "stubs", "starter.exe"), PathOf("util/1.0/starter.exe"));
